@@ -38,7 +38,7 @@ namespace ConsoleApplication1
                     }
                 }
 
-                IPAddress ipAdd = IPAddress.Parse("169.254.171.9");
+                IPAddress ipAdd = IPAddress.Parse(args.Length > 0 ? args[0] : "169.254.171.9");
 
                 // listen on a fixed address on a specific port
                 Console.WriteLine(ipAdd);
@@ -55,7 +55,7 @@ namespace ConsoleApplication1
 
                     // Open Streaming Application
                     System.Diagnostics.Process process = new System.Diagnostics.Process();
-                    process.StartInfo.FileName = @"C:\Users\operator\Desktop\Teleoperated Robot Code\Robot_Project_Robot_Side\RobotControllerHost\RobotControllerHost\bin\Debug\FaceDetectStreamer.exe";
+                    process.StartInfo.FileName = args.Length > 1 ? args[1] : @"C:\Users\operator\Desktop\Teleoperated Robot Code\Robot_Project_Robot_Side\RobotControllerHost\RobotControllerHost\bin\Debug\FaceDetectStreamer.exe";
                     process.StartInfo.Arguments = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
                     process.Start();
 

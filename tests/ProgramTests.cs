@@ -10,13 +10,21 @@ using Xunit;
 // talks to it on port 13000 and reads what it prints. They share the port, so they run one after another.
 public class ProgramTests
 {
-    static Process Start()
+    static void Run(Action<Process> test)
     {
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Program.dll"));
         info.ArgumentList.Add("127.0.0.1");
         info.ArgumentList.Add(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/FaceDetectStreamer")));
-        return Process.Start(info);
+        var program = Process.Start(info);
+        try
+        {
+            test(program);
+        }
+        finally
+        {
+            program.Kill();
+        }
     }
 
     static void Expect(Process program, string text)
@@ -51,8 +59,7 @@ public class ProgramTests
     [Fact]
     public void EachCommandMakesItsMove()
     {
-        var program = Start();
-        try
+        Run(program =>
         {
             var stream = Connect(program);
             Send(program, stream, 'A', "TravelAtSpeed at speed 40");
@@ -66,29 +73,20 @@ public class ProgramTests
             Send(program, stream, 'I', "Rotate at speed 50 by -5 degrees");
             Send(program, stream, 'J', "Rotate at speed 50 by -20 degrees");
             Send(program, stream, 'X', "Stop");
-        }
-        finally
-        {
-            program.Kill();
-        }
+        });
     }
 
     [Fact]
     public void PEndsTheSessionAndTheNextOperatorDrives()
     {
-        var program = Start();
-        try
+        Run(program =>
         {
             var first = Connect(program);
             Send(program, first, 'P', "Stop");
             Assert.Equal(-1, first.ReadByte());
             var second = Connect(program);
             Send(program, second, 'B', "TravelAtSpeed at speed 70");
-        }
-        finally
-        {
-            program.Kill();
-        }
+        });
     }
 
     [Fact]
@@ -96,16 +94,17 @@ public class ProgramTests
     {
         var taken = new TcpListener(IPAddress.Loopback, 13000);
         taken.Start();
-        var program = Start();
         try
         {
-            Expect(program, "SocketException");
-            Expect(program, "Serializer: StopCommunication on COM1");
-            Assert.True(program.WaitForExit(20000));
+            Run(program =>
+            {
+                Expect(program, "SocketException");
+                Expect(program, "Serializer: StopCommunication on COM1");
+                Assert.True(program.WaitForExit(20000));
+            });
         }
         finally
         {
-            program.Kill();
             taken.Stop();
         }
     }

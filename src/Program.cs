@@ -64,82 +64,97 @@ namespace ConsoleApplication1
                     NetworkStream stream = client.GetStream();
                     bool end = false;
                     int bytesRead;
-                    while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
+                    try
                     {
-                        command = System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead);
-                        Console.WriteLine("Received: {0}", command);
-
-                        switch (command[0])
+                        while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
                         {
-                            // Forward Speeds
+                            command = System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                            Console.WriteLine("Received: {0}", command);
 
-                            case 'A':
-                                motorController.Speed = 40;
-                                motorController.TravelAtSpeed();
-                                break;
-                            case 'B':
-                                motorController.Speed = 70;
-                                motorController.TravelAtSpeed();
-                                break;
-                            case 'C':
-                                motorController.Speed = 100;
-                                motorController.TravelAtSpeed();
-                                break;
-                            // Reverse Speeds
-                            case 'D':
-                                motorController.Speed = -40;
-                                motorController.TravelAtSpeed();
-                                break;
-                            case 'E':
-                                motorController.Speed = -70;
-                                motorController.TravelAtSpeed();
-                                break;
-                            case 'F':
-                                motorController.Speed = -100;
-                                motorController.TravelAtSpeed();
-                                break;
-                            // Rotations
-                            case 'G':
-                                motorController.Speed = 50;
-                                motorController.RotationAngle = 5;
-                                motorController.Rotate();
-                                break;
-                            case 'H':
-                                motorController.Speed = 50;
-                                motorController.RotationAngle = 20;
-                                motorController.Rotate();
-                                break;
-                            case 'I':
-                                motorController.Speed = 50;
-                                motorController.RotationAngle = -5;
-                                motorController.Rotate();
-                                break;
-                            case 'J':
-                                motorController.Speed = 50;
-                                motorController.RotationAngle = -20;
-                                motorController.Rotate();
-                                break;
-                            //Stop
-                            case 'P':
-                                end = true;
-                                motorController.Stop();
-                                client.GetStream().Close();
-                                client.Close();
-                                s.Stop();
-                                process.CloseMainWindow();
-                                break;
-                            // Stop
-                            default:
-                                motorController.Stop();
-                                break;
-                        }
+                            switch (command[0])
+                            {
+                                // Forward Speeds
 
-                        // Exit Loop
-                        if (end)
-                        {
-                            break;
+                                case 'A':
+                                    motorController.Speed = 40;
+                                    motorController.TravelAtSpeed();
+                                    break;
+                                case 'B':
+                                    motorController.Speed = 70;
+                                    motorController.TravelAtSpeed();
+                                    break;
+                                case 'C':
+                                    motorController.Speed = 100;
+                                    motorController.TravelAtSpeed();
+                                    break;
+                                // Reverse Speeds
+                                case 'D':
+                                    motorController.Speed = -40;
+                                    motorController.TravelAtSpeed();
+                                    break;
+                                case 'E':
+                                    motorController.Speed = -70;
+                                    motorController.TravelAtSpeed();
+                                    break;
+                                case 'F':
+                                    motorController.Speed = -100;
+                                    motorController.TravelAtSpeed();
+                                    break;
+                                // Rotations
+                                case 'G':
+                                    motorController.Speed = 50;
+                                    motorController.RotationAngle = 5;
+                                    motorController.Rotate();
+                                    break;
+                                case 'H':
+                                    motorController.Speed = 50;
+                                    motorController.RotationAngle = 20;
+                                    motorController.Rotate();
+                                    break;
+                                case 'I':
+                                    motorController.Speed = 50;
+                                    motorController.RotationAngle = -5;
+                                    motorController.Rotate();
+                                    break;
+                                case 'J':
+                                    motorController.Speed = 50;
+                                    motorController.RotationAngle = -20;
+                                    motorController.Rotate();
+                                    break;
+                                //Stop
+                                case 'P':
+                                    end = true;
+                                    motorController.Stop();
+                                    client.GetStream().Close();
+                                    client.Close();
+                                    s.Stop();
+                                    process.CloseMainWindow();
+                                    break;
+                                // Stop
+                                default:
+                                    motorController.Stop();
+                                    break;
+                            }
+
+                            // Exit Loop
+                            if (end)
+                            {
+                                break;
+                            }
                         }
                     }
+                    catch (System.IO.IOException e)
+                    {
+                        Console.WriteLine("IOException: {0}", e);
+                    }
+
+                    // An operator gone without P leaves the robot moving: stop it; then release the connection and the streamer
+                    if (!end)
+                    {
+                        motorController.Stop();
+                    }
+                    client.Close();
+                    process.Close();
                 }
             }
             catch (SocketException e)

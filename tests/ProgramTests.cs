@@ -90,6 +90,25 @@ public class ProgramTests
     }
 
     [Fact]
+    public void AnOperatorWhoLeavesOrDropsWithoutPStopsTheRobotAndTheNextOneDrives()
+    {
+        Run(program =>
+        {
+            var left = Connect(program);
+            Send(program, left, 'A', "TravelAtSpeed at speed 40");
+            left.Close();
+            Assert.Equal("PIDMotorController: Stop", program.StandardOutput.ReadLine());
+            var dropped = Connect(program);
+            Send(program, dropped, 'B', "TravelAtSpeed at speed 70");
+            dropped.Socket.LingerState = new LingerOption(true, 0);
+            dropped.Close();
+            Expect(program, "PIDMotorController: Stop");
+            var next = Connect(program);
+            Send(program, next, 'C', "TravelAtSpeed at speed 100");
+        });
+    }
+
+    [Fact]
     public void ASocketErrorIsPrintedAndTheBoardStopped()
     {
         var taken = new TcpListener(IPAddress.Loopback, 13000);

@@ -163,7 +163,7 @@ namespace ConsoleApplication1
             }
             finally
             {
-                s.Stop();
+                s?.Stop();
                 serializer.StopCommunication();
             }
         }

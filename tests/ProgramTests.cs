@@ -24,6 +24,7 @@ public class ProgramTests
         finally
         {
             program.Kill();
+            program.WaitForExit();
         }
     }
 
@@ -100,8 +101,7 @@ public class ProgramTests
             Assert.Equal("PIDMotorController: Stop", program.StandardOutput.ReadLine());
             var dropped = Connect(program);
             Send(program, dropped, 'B', "TravelAtSpeed at speed 70");
-            dropped.Socket.LingerState = new LingerOption(true, 0);
-            dropped.Close();
+            dropped.Socket.Close(0);
             Expect(program, "PIDMotorController: Stop");
             var next = Connect(program);
             Send(program, next, 'C', "TravelAtSpeed at speed 100");

@@ -18,7 +18,7 @@ namespace ConsoleApplication1
 
             serializer.StartCommunication();
 
-            TcpListener s = null;
+            TcpListener listener = null;
 
             try
             {
@@ -42,15 +42,15 @@ namespace ConsoleApplication1
 
                 // listen on a fixed address on a specific port
                 Console.WriteLine(ipAdd);
-                s = new TcpListener(ipAdd, PORT_NO);
+                listener = new TcpListener(ipAdd, PORT_NO);
 
                 byte[] buffer = new byte[1];
                 string command = null;
                 while (true)
                 {
-                    s.Start();
+                    listener.Start();
                     Console.WriteLine("Waiting for a connection...");
-                    TcpClient client = s.AcceptTcpClient();
+                    TcpClient client = listener.AcceptTcpClient();
                     Console.WriteLine("Connected!");
 
                     // Open Streaming Application
@@ -127,7 +127,7 @@ namespace ConsoleApplication1
                                     motorController.Stop();
                                     client.GetStream().Close();
                                     client.Close();
-                                    s.Stop();
+                                    listener.Stop();
                                     process.CloseMainWindow();
                                     break;
                                 // Stop
@@ -163,7 +163,7 @@ namespace ConsoleApplication1
             }
             finally
             {
-                s?.Stop();
+                listener?.Stop();
                 serializer.StopCommunication();
             }
         }
